@@ -1,0 +1,54 @@
+using Evmeto.IntegrationModule.Discovery;
+using Evmeto.Azure.DevOps.Library;
+using Evmeto.IntegrationModule.Common.Extensions;
+using Evmeto.IntegrationModule.Common;
+using Evmeto.Azure.DevOps.Domain;
+
+namespace Evmeto.Azure.DevOps.Discovery
+{
+    /// <summary>
+    /// Maps the remove-attachment inputs onto the script's Default parameter set.
+    /// </summary>
+    public class RemoveAttachmentFinalizer: DevOpsFinalizer
+    {
+        public RemoveAttachmentFinalizer(IDevOpsClient devOpsClient)
+            : base(devOpsClient)
+        {
+
+        }
+
+        public override void FinalizeActivity(IFinalizeContext context)
+        {
+            var webServiceType = context.Properties.GetValueOrDefault("WebServiceType");
+
+            // Fails early when no service type is set, because the collection rule below depends
+            // on it.
+            if (webServiceType.IsNullOrEmpty())
+            {
+                throw ExceptionFactory.EmptyConnectionFieldException("Specification File");
+            }
+
+            string collection = string.Empty;
+            if (webServiceType == "TFS" || webServiceType == "DevOps Server")
+            {
+                collection = context.Properties.GetValueOrDefault("Collection");
+                if (collection.IsNullOrEmpty())
+                {
+                    throw ExceptionFactory.EmptyCollectionException();
+                }
+            }
+
+            // Source names must match the designer's 'Work Item ID' and 'Attachment ID' exactly.
+            ICommandActivityBuilder activity = context.UseParameterSet("Default")
+                                              .SetParameter("Connection").ToParameter("Connection")
+                                              .SetParameter("WorkItemId").ToParameter("Work Item ID")
+                                              .SetParameter("AttachmentId").ToParameter("Attachment ID");
+
+            // Collection is fixed at design time and bound only for server-based services.
+            if (webServiceType == "TFS" || webServiceType == "DevOps Server")
+            {
+                activity.SetParameter("Collection").ToConstantValue(collection);
+            }
+        }
+    }
+}
