@@ -445,6 +445,405 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
 namespace Evmeto.Azure.DevOps.Commands.Commands
 {
     [Serializable]
+    public sealed class NewWorkItemCommandProcessor : CommandProcessorBase
+    {
+        private string _collection;
+        private string _project;
+        private string _workItemType;
+        private Hashtable _values;
+
+        public NewWorkItemCommandProcessor WithConnectionProperties(ConnectionProperties connectionProperties)
+        {
+            ConnectionProperties = connectionProperties;
+            return this;
+        }
+
+        public NewWorkItemCommandProcessor WithCollection(string collectionName)
+        {
+            _collection = collectionName;
+            return this;
+        }
+
+        public NewWorkItemCommandProcessor WithProject(string projectName)
+        {
+            _project = projectName;
+            return this;
+        }
+
+        public NewWorkItemCommandProcessor WithWorkItemType(string workItemType)
+        {
+            _workItemType = workItemType;
+            return this;
+        }
+
+        public NewWorkItemCommandProcessor WihtValues(Hashtable values)
+        {
+            _values = values;
+            return this;
+        }
+
+        public int? Process()
+        {
+            return Execute(devOpsClient =>
+            {
+                var fields = devOpsClient.GetAllFields(_collection).ToDictionary(f => f.ReferenceName, f => f);
+                return devOpsClient.CreateWorkItem(_collection, _project, _workItemType, CreatePatchDocumentForNewWorkItem(fields, _values));
+            });
+        }
+    }
+}
+namespace Evmeto.Azure.DevOps.Commands.Commands
+{
+    [Serializable]
+    public sealed class UpdateWorkItemCommandProcessor : CommandProcessorBase
+    {
+        private string _collection;
+        private int[] _workItemId;
+        private Hashtable _values;
+
+        public UpdateWorkItemCommandProcessor WithConnectionProperties(ConnectionProperties connectionProperties)
+        {
+            ConnectionProperties = connectionProperties;
+            return this;
+        }
+
+        public UpdateWorkItemCommandProcessor WithCollection(string collectionName)
+        {
+            _collection = collectionName;
+            return this;
+        }
+
+        public UpdateWorkItemCommandProcessor WithWorkItemId(int[] workItemId)
+        {
+            _workItemId = workItemId;
+            return this;
+        }
+
+        public UpdateWorkItemCommandProcessor WithValues(Hashtable values)
+        {
+            _values = values;
+            return this;
+        }
+
+        public void Process()
+        {
+            Execute(devOpsClient =>
+            {
+                var fields = devOpsClient.GetAllFields(_collection).ToDictionary(f => f.ReferenceName, f => f);
+                var patchDocument = CreatePatchDocumentForUpdateWorkItem(fields, _values);
+
+                // The same changes go to each item in turn; the first failure stops the loop.
+                foreach (var workItemId in _workItemId)
+                {
+                    devOpsClient.UpdateWorkItem(_collection, workItemId, patchDocument);
+                }
+            });
+        }
+    }
+}
+namespace Evmeto.Azure.DevOps.Commands.Commands
+{
+    [Serializable]
+    public sealed class GetWorkItemCommandProcessor : CommandProcessorBase
+    {
+        private string _collection;
+        private int[] _workItemId;
+        private string _query;
+        private PSObject[] _filters;
+
+        public GetWorkItemCommandProcessor WithConnectionProperties(ConnectionProperties connectionProperties)
+        {
+            ConnectionProperties = connectionProperties;
+            return this;
+        }
+
+        public GetWorkItemCommandProcessor WithCollection(string collectionName)
+        {
+            _collection = collectionName;
+            return this;
+        }
+
+        public GetWorkItemCommandProcessor WithWorkItemId(int[] workItemId)
+        {
+            _workItemId = workItemId;
+            return this;
+        }
+
+        public GetWorkItemCommandProcessor WithQuery(string query)
+        {
+            _query = query;
+            return this;
+        }
+
+        public GetWorkItemCommandProcessor WithFilters(PSObject[] filters)
+        {
+            _filters = filters;
+            return this;
+        }
+
+        /// <summary>
+        /// Reads by ids when they are given, else by the filters (an empty array reads every work
+        /// item), else by the WIQL query. Each work item becomes one object whose properties are
+        /// its fields' reference names.
+        /// </summary>
+        public List<PSObject> Process()
+        {
+            return Execute(devOpsClient =>
+            {
+                List<WorkItem> workItems;
+                if (_workItemId != null)
+                {
+                    workItems = _workItemId.Select(id => devOpsClient.GetWorkItem(_collection, id, WorkItemExpand.None)).ToList();
+                }
+                else if (_filters != null)
+                {
+                    var fields = devOpsClient.GetAllFields(_collection).ToDictionary(f => f.ReferenceName, f => f);
+                    workItems = devOpsClient.GetWorkItems(_collection, QueryBuilder.Build(_filters, fields));
+                }
+                else
+                {
+                    workItems = devOpsClient.GetWorkItems(_collection, _query);
+                }
+
+                return workItems.Select(workItem =>
+                {
+                    var result = new PSObject();
+                    foreach (var field in workItem.Fields)
+                    {
+                        result.Properties.Add(new PSNoteProperty(field.Key, field.Value));
+                    }
+
+                    return result;
+                }).ToList();
+            });
+        }
+    }
+}
+namespace Evmeto.Azure.DevOps.Commands.Commands
+{
+    [Serializable]
+    public sealed class AddAttachmentContentCommandProcessor : CommandProcessorBase
+    {
+        private string _collection;
+        private int _workItemId;
+        private string _fileName;
+        private byte[] _content;
+        private string _comment;
+
+        public AddAttachmentContentCommandProcessor WithConnectionProperties(ConnectionProperties connectionProperties)
+        {
+            ConnectionProperties = connectionProperties;
+            return this;
+        }
+
+        public AddAttachmentContentCommandProcessor WithCollection(string collectionName)
+        {
+            _collection = collectionName;
+            return this;
+        }
+
+        public AddAttachmentContentCommandProcessor WithWorkItemId(int workItemId)
+        {
+            _workItemId = workItemId;
+            return this;
+        }
+
+        public AddAttachmentContentCommandProcessor WithFileName(string fileName)
+        {
+            _fileName = fileName;
+            return this;
+        }
+
+        public AddAttachmentContentCommandProcessor WithContent(byte[] content)
+        {
+            _content = content;
+            return this;
+        }
+
+        public AddAttachmentContentCommandProcessor WithComment(string comment)
+        {
+            _comment = comment;
+            return this;
+        }
+
+        public Guid Process()
+        {
+            return Execute(devOpsClient => devOpsClient.AddAttachment(_collection, _workItemId, _fileName, _content, _comment));
+        }
+    }
+}
+namespace Evmeto.Azure.DevOps.Commands.Commands
+{
+    [Serializable]
+    public sealed class GetAttachmentInfoCommandProcessor : CommandProcessorBase
+    {
+        private readonly ValueConverter _valueConverter = new ValueConverter();
+        private string _collection;
+        private int _workItemId;
+        private PSObject[] _filters;
+
+        public GetAttachmentInfoCommandProcessor WithConnectionProperties(ConnectionProperties connectionProperties)
+        {
+            ConnectionProperties = connectionProperties;
+            return this;
+        }
+
+        public GetAttachmentInfoCommandProcessor WithCollection(string collectionName)
+        {
+            _collection = collectionName;
+            return this;
+        }
+
+        public GetAttachmentInfoCommandProcessor WithWorkItemId(int workItemId)
+        {
+            _workItemId = workItemId;
+            return this;
+        }
+
+        public GetAttachmentInfoCommandProcessor WithFilters(PSObject[] filters)
+        {
+            _filters = filters;
+            return this;
+        }
+
+        /// <summary>
+        /// Lists the work item's AttachedFile relations, kept where every filter holds.
+        /// </summary>
+        public List<AttachmentInfo> Process()
+        {
+            return Execute(devOpsClient =>
+            {
+                var filterDescriptorParser = new FilterDescriptorParser();
+                var filters = _filters.Select(filterDescriptorParser.ParseFilter).ToList();
+                var workItem = devOpsClient.GetWorkItem(_collection, _workItemId, WorkItemExpand.Relations);
+
+                return (workItem.Relations ?? new List<WorkItemRelation>())
+                    .Where(x => x.Rel.Equals("AttachedFile", StringComparison.OrdinalIgnoreCase) && x.Url.TryParseAttachmentIdFromUrl(out _))
+                    .Select(CreateAttachmentInfo)
+                    .Where(info => filters.All(filter => IsMatch(info, filter)))
+                    .ToList();
+            });
+        }
+
+        private AttachmentInfo CreateAttachmentInfo(WorkItemRelation relation)
+        {
+            relation.Url.TryParseAttachmentIdFromUrl(out var attachmentId);
+            object Attribute(string name) => relation.Attributes != null && relation.Attributes.TryGetValue(name, out var value) ? value : null;
+
+            return new AttachmentInfo
+            {
+                AttachmentId = attachmentId,
+                WorkItemId = _workItemId,
+                CreatedDate = _valueConverter.Convert<DateTime>(Attribute("resourceCreatedDate")),
+                ModifiedDate = _valueConverter.Convert<DateTime>(Attribute("resourceModifiedDate")),
+                ContentLength = _valueConverter.Convert<long>(Attribute("resourceSize")),
+                Comment = _valueConverter.Convert<string>(Attribute("comment")),
+                Name = _valueConverter.Convert<string>(Attribute("name"))
+            };
+        }
+
+        /// <summary>
+        /// The filter's name matches an AttachmentInfo property regardless of case, and its value is
+        /// converted to that property's type before the operator compares the two.
+        /// </summary>
+        private bool IsMatch(AttachmentInfo info, FilterDescriptor filter)
+        {
+            var property = typeof(AttachmentInfo).GetProperty(filter.Name ?? string.Empty, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase)
+                           ?? throw new DevOpsClientException($"The filter '{filter.Name}' does not name an attachment property.");
+            var actual = property.GetValue(info);
+            var expected = typeof(ValueConverter).GetMethod(nameof(ValueConverter.Convert)).MakeGenericMethod(property.PropertyType).Invoke(_valueConverter, new[] { filter.Value });
+            if (expected is DateTime date)
+            {
+                expected = TimeZoneInfo.ConvertTimeToUtc(date);
+            }
+
+            var comparison = actual is string text
+                ? string.Compare(text, (string)expected, StringComparison.OrdinalIgnoreCase)
+                : Comparer.Default.Compare(actual, expected);
+
+            switch (filter.Operator)
+            {
+                case FilterOperator.Contains:
+                    return (actual?.ToString() ?? string.Empty).IndexOf(expected?.ToString() ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
+                case FilterOperator.NotContains:
+                    return (actual?.ToString() ?? string.Empty).IndexOf(expected?.ToString() ?? string.Empty, StringComparison.OrdinalIgnoreCase) < 0;
+                case FilterOperator.Equal:
+                    return comparison == 0;
+                case FilterOperator.NotEqual:
+                    return comparison != 0;
+                case FilterOperator.GreaterThan:
+                case FilterOperator.After:
+                    return comparison > 0;
+                case FilterOperator.GreaterThanOrEqual:
+                    return comparison >= 0;
+                case FilterOperator.LessThan:
+                case FilterOperator.Before:
+                    return comparison < 0;
+                case FilterOperator.LessThanOrEqual:
+                    return comparison <= 0;
+                default:
+                    return false;
+            }
+        }
+    }
+}
+namespace Evmeto.Azure.DevOps.Commands.Commands
+{
+    [Serializable]
+    public sealed class RemoveAttachmentCommandProcessor : CommandProcessorBase
+    {
+        private string _collection;
+        private int _workItemId;
+        private Guid _attachmentId;
+
+        public RemoveAttachmentCommandProcessor WithConnectionProperties(ConnectionProperties connectionProperties)
+        {
+            ConnectionProperties = connectionProperties;
+            return this;
+        }
+
+        public RemoveAttachmentCommandProcessor WithCollection(string collectionName)
+        {
+            _collection = collectionName;
+            return this;
+        }
+
+        public RemoveAttachmentCommandProcessor WihtWorkItemId(int workItemId)
+        {
+            _workItemId = workItemId;
+            return this;
+        }
+
+        public RemoveAttachmentCommandProcessor WithAttachmentId(Guid attachmentId)
+        {
+            _attachmentId = attachmentId;
+            return this;
+        }
+
+        /// <summary>
+        /// Unlinks the attachment by the index of its relation; the uploaded content stays on the
+        /// server.
+        /// </summary>
+        public void Process()
+        {
+            Execute(devOpsClient =>
+            {
+                var workItem = devOpsClient.GetWorkItem(_collection, _workItemId, WorkItemExpand.Relations);
+                var relation = workItem.FindAttachment(_attachmentId)
+                               ?? throw new DevOpsClientException($"The work item {_workItemId} has no attachment {_attachmentId}.");
+                var patchDocument = new JsonPatchDocument
+                {
+                    new JsonPatchOperation { Operation = Operation.Remove, Path = $"/relations/{workItem.Relations.IndexOf(relation)}" }
+                };
+
+                devOpsClient.UpdateWorkItem(_collection, _workItemId, patchDocument);
+            });
+        }
+    }
+}
+namespace Evmeto.Azure.DevOps.Commands.Commands
+{
+    [Serializable]
     public abstract class CommandProcessorBase : MarshalByRefObject
     {
         private readonly ValueConverter _valueConverter = new ValueConverter();
@@ -472,10 +871,10 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
                     }
                     break;
                 case "TFS":
-                    webServiceType = WebServiceType.Tfs2017;
+                    webServiceType = WebServiceType.Tfs;
                     break;
                 case "DevOps Server":
-                    webServiceType = WebServiceType.AzureDevOps2019;
+                    webServiceType = WebServiceType.DevOpsServer;
                     break;
                 default:
                     throw new RuntimeException("Invalid Web Service Type. Valid options are DevOps, DevOps Server or TFS.");
@@ -494,6 +893,46 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
                 default:
                     throw new RuntimeException("Invalid Authentication Type. Valid options are Windows, Basic or Personal Access Token.");
             }
+        }
+
+        /// <summary>
+        /// Runs a call on a new client with the error handling of DeleteWorkItemCommandProcessor:
+        /// every failure reaches the caller as a DevOpsClientException with the server's message.
+        /// </summary>
+        protected T Execute<T>(Func<IDevOpsClient, T> call)
+        {
+            try
+            {
+                return call(CreateDevOpsClient());
+            }
+            catch (AggregateException ae)
+            {
+                var errors = new List<string>();
+                foreach (var ex in ae.InnerExceptions)
+                {
+                    errors.AddRange(GetErrorMessage(ex));
+                }
+
+                throw new DevOpsClientException("An error has occured. Please verify your connection settings are correct and any resources you are accessing exist. Exception: '" + string.Join(";", errors) + "'");
+
+            }
+            catch (Microsoft.VisualStudio.Services.WebApi.VssServiceResponseException vse)
+            {
+                throw new DevOpsClientException("A server error has occurred. Please verify your connection settings are correct and any resources you are accessing exist. Exception: '" + vse.Message + "'.");
+            }
+            catch (Exception e)
+            {
+                throw new DevOpsClientException("An error has occured. Please verify your connection settings are correct and any resources you are accessing exist. Exception: '" + e.Message + "'.");
+            }
+        }
+
+        protected void Execute(Action<IDevOpsClient> call)
+        {
+            Execute<object>(devOpsClient =>
+            {
+                call(devOpsClient);
+                return null;
+            });
         }
 
         protected JsonPatchDocument CreatePatchDocumentForNewWorkItem(Dictionary<string, WorkItemField> fields, Hashtable values)

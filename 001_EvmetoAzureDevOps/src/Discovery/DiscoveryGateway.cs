@@ -134,13 +134,13 @@ namespace Evmeto.Azure.DevOps.Discovery
                     if (url.ToUpper().EndsWith("TFS"))
                         throw ExceptionFactory.InvalidWebServiceTypeForTfsException();
 
-                    serviceType = WebServiceType.AzureDevOps;
+                    serviceType = WebServiceType.DevOps;
                     break;
                 case "TFS":
                     serviceType = WebServiceType.Tfs;
                     break;
                 case "DevOps Server":
-                    serviceType = WebServiceType.AzureDevOpsServer;
+                    serviceType = WebServiceType.DevOpsServer;
                     break;
                 default:
                     // The message lists only DevOps and TFS, though "DevOps Server" is also
