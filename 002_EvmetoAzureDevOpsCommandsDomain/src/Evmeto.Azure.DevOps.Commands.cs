@@ -760,13 +760,14 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
             var comparison = actual is string text
                 ? string.Compare(text, (string)expected, StringComparison.OrdinalIgnoreCase)
                 : Comparer.Default.Compare(actual, expected);
+            var contains = (actual?.ToString() ?? string.Empty).IndexOf(expected?.ToString() ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
 
             switch (filter.Operator)
             {
                 case FilterOperator.Contains:
-                    return (actual?.ToString() ?? string.Empty).IndexOf(expected?.ToString() ?? string.Empty, StringComparison.OrdinalIgnoreCase) >= 0;
+                    return contains;
                 case FilterOperator.NotContains:
-                    return (actual?.ToString() ?? string.Empty).IndexOf(expected?.ToString() ?? string.Empty, StringComparison.OrdinalIgnoreCase) < 0;
+                    return !contains;
                 case FilterOperator.Equal:
                     return comparison == 0;
                 case FilterOperator.NotEqual:

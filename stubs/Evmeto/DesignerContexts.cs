@@ -217,16 +217,7 @@ namespace Evmeto.IntegrationModule.Discovery
         }
     }
 
-    public enum BindingKind
-    {
-        Parameter,
-        Constant,
-        HashTable,
-        Filter
-    }
-
-    // One command parameter and what it is bound to; recorded once a To... method is called.
-    // Source is the designer parameter name, the constant, the hashed parameter names or the filters.
+    // One command parameter and the expression it is bound to; recorded once a To... method is called.
     public class ParameterBinding : IParameterBindingBuilder
     {
         private readonly FinalizeContext _context;
@@ -238,27 +229,25 @@ namespace Evmeto.IntegrationModule.Discovery
         }
 
         public string Name { get; }
-        public BindingKind Kind { get; private set; }
-        public object Source { get; private set; }
         public string Expression { get; private set; }
 
         public ICommandActivityBuilder ToParameter(string parameterName)
         {
-            return Bind(BindingKind.Parameter, parameterName, Variable(parameterName));
+            return Bind(Variable(parameterName));
         }
 
         public ICommandActivityBuilder ToConstantValue(object value)
         {
             // As a command argument, [datetime]'...' and -5 would be read as strings unless bracketed.
             var literal = string.Format(new PowerShellFormatProvider(), "{0}", value);
-            return Bind(BindingKind.Constant, value, literal.StartsWith("[") || literal.StartsWith("-") ? "(" + literal + ")" : literal);
+            return Bind(literal.StartsWith("[") || literal.StartsWith("-") ? "(" + literal + ")" : literal);
         }
 
         public ICommandActivityBuilder ToHashTableExpression(IFormatProvider formatProvider)
         {
             var names = _context.DynamicParameters;
             var entries = names.Select(n => string.Format(formatProvider, "{0} = ", n) + Variable(n)).ToList();
-            return Bind(BindingKind.HashTable, names, entries.Any() ? "@{ " + string.Join("; ", entries) + " }" : "@{}");
+            return Bind(entries.Any() ? "@{ " + string.Join("; ", entries) + " }" : "@{}");
         }
 
         public ICommandActivityBuilder ToFilterExpression(IFormatProvider formatProvider)
@@ -266,7 +255,7 @@ namespace Evmeto.IntegrationModule.Discovery
             var filters = _context.ListFiltersThatAreSet().ToList();
             var items = filters.Select(f => string.Format(formatProvider,
                 "[pscustomobject]@{{ Name = {0}; Operator = {1}; Value = {2} }}", f.Name, f.Operator, f.Value));
-            return Bind(BindingKind.Filter, filters, "@(" + string.Join(", ", items) + ")");
+            return Bind("@(" + string.Join(", ", items) + ")");
         }
 
         // ${...} takes any name, spaces included; only a backtick and a closing brace need escaping.
@@ -275,10 +264,8 @@ namespace Evmeto.IntegrationModule.Discovery
             return "${" + name.Replace("`", "``").Replace("}", "`}") + "}";
         }
 
-        private ICommandActivityBuilder Bind(BindingKind kind, object source, string expression)
+        private ICommandActivityBuilder Bind(string expression)
         {
-            Kind = kind;
-            Source = source;
             Expression = expression;
             _context.Bindings.Add(this);
             return _context;

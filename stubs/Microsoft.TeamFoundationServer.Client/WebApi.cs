@@ -89,9 +89,14 @@ namespace Microsoft.VisualStudio.Services.WebApi
             return response;
         }
 
-        protected async Task<T> SendAsync<T>(HttpMethod method, string path, object body = null, string mediaType = "application/json")
+        protected Task<T> SendAsync<T>(HttpMethod method, string path, object body = null, string mediaType = "application/json")
         {
             var content = body == null ? null : new StringContent(JsonConvert.SerializeObject(body, JsonSettings), Encoding.UTF8, mediaType);
+            return SendAsync<T>(method, path, content);
+        }
+
+        protected async Task<T> SendAsync<T>(HttpMethod method, string path, HttpContent content)
+        {
             var response = await SendAsync(method, path, content).ConfigureAwait(false);
             var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             return JsonConvert.DeserializeObject<T>(json, JsonSettings);

@@ -75,13 +75,11 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi
             return SendAsync<WorkItemDelete>(HttpMethod.Delete, $"_apis/wit/workitems/{id}?destroy={destroy == true}");
         }
 
-        public async Task<AttachmentReference> CreateAttachmentAsync(Stream uploadStream, string fileName)
+        public Task<AttachmentReference> CreateAttachmentAsync(Stream uploadStream, string fileName)
         {
             var content = new StreamContent(uploadStream);
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
-            var response = await SendAsync(HttpMethod.Post, "_apis/wit/attachments?fileName=" + Escape(fileName), content).ConfigureAwait(false);
-            var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            return JsonConvert.DeserializeObject<AttachmentReference>(json, JsonSettings);
+            return SendAsync<AttachmentReference>(HttpMethod.Post, "_apis/wit/attachments?fileName=" + Escape(fileName), content);
         }
 
         public async Task<AttachmentReference> CreateAttachmentAsync(string fileName)
