@@ -5,7 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
@@ -45,24 +44,19 @@ namespace DevOpsServer
 
     internal class ApiException : Exception
     {
-        public ApiException(int status, string message, string typeKey = "InvalidArgumentValueException") : base(message)
+        public ApiException(int status, string message) : base(message)
         {
             Status = status;
-            TypeKey = typeKey;
         }
 
         public int Status { get; }
-
-        public string TypeKey { get; }
     }
 
 #pragma warning disable CS0649 // The seed classes are filled from data.json by the deserializer.
     internal class Data
     {
         public List<User> Users;
-        public List<string> Tokens;
         public List<Collection> Collections;
-        public Dictionary<string, string> Operations;
         public Dictionary<string, List<string>> OperationSets;
         public List<Field> Fields;
         public List<Instance> CommonFields;
@@ -71,13 +65,13 @@ namespace DevOpsServer
 
     internal class User
     {
-        public string Name, Password;
+        public string Name, Password, Token;
     }
 
     internal class Collection
     {
         public Guid Id;
-        public string Name, Description;
+        public string Name;
         public List<Project> Projects;
         public int NextId = 1;
         public Dictionary<int, Item> Items = new Dictionary<int, Item>();
@@ -87,8 +81,7 @@ namespace DevOpsServer
     internal class Project
     {
         public Guid Id;
-        public string Name, Description;
-        public int Revision;
+        public string Name;
     }
 
     internal class Field
@@ -100,14 +93,14 @@ namespace DevOpsServer
     // A field on a work item type; Name is only given for a field missing from the field list.
     internal class Instance
     {
-        public string Ref, Name, Default, Help;
+        public string Ref, Name, Default;
         public bool Required;
         public List<string> Allowed;
     }
 
     internal class WitType
     {
-        public string Name, ReferenceName, Description, Color;
+        public string Name;
         public List<Instance> Fields;
     }
 
@@ -147,7 +140,6 @@ namespace DevOpsServer
         private static readonly JsonSerializerOptions Json = new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
             IncludeFields = true,
-            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             ReadCommentHandling = JsonCommentHandling.Skip,
             Converters = { new WholeDoubleConverter() }
         };
@@ -178,9 +170,9 @@ namespace DevOpsServer
             }
             catch (Exception e) when (e is ApiException || e is JsonException || e is InvalidOperationException || e is FormatException)
             {
-                var api = e as ApiException ?? new ApiException(400, e.Message, e.GetType().Name);
+                var api = e as ApiException ?? new ApiException(400, e.Message);
                 status = api.Status;
-                result = new { message = api.Message, typeKey = api.TypeKey };
+                result = new { message = api.Message };
                 if (status == 401)
                 {
                     context.Response.Headers["WWW-Authenticate"] = "Basic realm=\"DevOpsServer\"";
@@ -206,7 +198,7 @@ namespace DevOpsServer
             var at = path.IndexOf("/_apis/", Ci);
             if (at < 0)
             {
-                throw new ApiException(404, $"The resource '{path}' does not exist.", "NotFoundException");
+                throw new ApiException(404, $"The resource '{path}' does not exist.");
             }
 
             var segments = path.Substring(0, at).Split('/', StringSplitOptions.RemoveEmptyEntries);
@@ -220,15 +212,14 @@ namespace DevOpsServer
 
             if (r0 == "projectcollections" && get)
             {
-                var root = Prefix(host, segments, segments.Length) + "/_apis/projectCollections/";
                 if (n == 1)
                 {
-                    return List(_data.Collections.Select(c => new { id = c.Id, name = c.Name, url = root + c.Id }));
+                    return List(_data.Collections.Select(c => new { id = c.Id, name = c.Name }));
                 }
 
-                var one = _data.Collections.FirstOrDefault(c => c.Id.ToString().Equals(rest[1], Ci) || c.Name.Equals(rest[1], Ci))
-                    ?? throw new ApiException(404, $"TF400898: The collection '{rest[1]}' does not exist.", "CollectionDoesNotExistException");
-                return new { id = one.Id, name = one.Name, url = root + one.Id, description = one.Description, state = "Started" };
+                var one = _data.Collections.FirstOrDefault(c => c.Id.ToString().Equals(rest[1], Ci))
+                    ?? throw new ApiException(404, $"TF400898: The collection '{rest[1]}' does not exist.");
+                return new { id = one.Id, name = one.Name };
             }
 
             // Project routes name the project last and the collection before it.
@@ -236,13 +227,13 @@ namespace DevOpsServer
             var index = segments.Length - (projectScoped ? 2 : 1);
             var name = index >= 0 ? segments[index] : "";
             var collection = _data.Collections.FirstOrDefault(c => c.Name.Equals(name, Ci))
-                ?? throw new ApiException(404, $"TF400898: The collection '{name}' does not exist.", "CollectionDoesNotExistException");
+                ?? throw new ApiException(404, $"TF400898: The collection '{name}' does not exist.");
             var baseUrl = Prefix(host, segments, index + 1);
             var project = projectScoped ? FindProject(collection, segments[index + 1]) : null;
 
             if (r0 == "projects" && get && n <= 2)
             {
-                return n == 1 ? List(collection.Projects.Select(p => ProjectJson(p, baseUrl))) : ProjectJson(FindProject(collection, rest[1]), baseUrl);
+                return n == 1 ? List(collection.Projects.Select(ProjectJson)) : ProjectJson(FindProject(collection, rest[1]));
             }
 
             if (r0 == "wit" && r1 == "workitemtypes" && get)
@@ -267,17 +258,17 @@ namespace DevOpsServer
 
             if (r0 == "wit" && r1 == "fields" && get && n <= 3)
             {
-                return n == 2 ? List(_data.Fields.Select(f => FieldJson(f, baseUrl))) : FieldJson(RequireField(rest[2], 404), baseUrl);
+                return n == 2 ? List(_data.Fields.Select(FieldJson)) : FieldJson(RequireField(rest[2], 404));
             }
 
             if (r0 == "wit" && r1 == "wiql" && post && n == 2)
             {
-                return Query(collection, (string)JsonNode.Parse(body)?["query"] ?? "", baseUrl);
+                return Query(collection, (string)JsonNode.Parse(body)?["query"] ?? "");
             }
 
             if (r0 == "wit" && r1 == "workitems" && projectScoped && post)
             {
-                return ItemJson(Create(collection, project, rest[2].Substring(1), JsonNode.Parse(body), user), baseUrl, null, true);
+                return ItemJson(Create(collection, project, rest[2].Substring(1), JsonNode.Parse(body), user), null, true);
             }
 
             if (r0 == "wit" && r1 == "workitems" && n == 3)
@@ -287,18 +278,12 @@ namespace DevOpsServer
                 switch (request.Method)
                 {
                     case "GET":
-                        var expand = ((string)request.Query["$expand"] ?? "").ToLowerInvariant();
-                        return ItemJson(item, baseUrl, null, expand == "relations" || expand == "all");
+                        return ItemJson(item, null, string.Equals(request.Query["$expand"], "relations", Ci));
                     case "PATCH":
-                        return ItemJson(Update(collection, item, JsonNode.Parse(body), user), baseUrl, null, true);
+                        return ItemJson(Update(collection, item, JsonNode.Parse(body), user), null, true);
                     case "DELETE":
                         collection.Items.Remove(id);
-                        item.Fields.TryGetValue("System.Title", out var title);
-                        return new
-                        {
-                            id, code = 200, deletedBy = user, deletedDate = FormatDate(DateTime.UtcNow), name = title,
-                            project = item.Fields["System.TeamProject"], type = item.Type.Name, url = baseUrl + "/_apis/wit/recyclebin/" + id
-                        };
+                        return null;
                 }
             }
 
@@ -306,9 +291,8 @@ namespace DevOpsServer
             {
                 var batch = JsonNode.Parse(body);
                 var only = (batch?["fields"] as JsonArray)?.Select(f => RequireField((string)f, 400).ReferenceName).ToList();
-                var expand = (batch?["$expand"]?.ToString() ?? "").ToLowerInvariant();
                 var ids = (batch?["ids"] as JsonArray) ?? throw new ApiException(400, "The request must list the ids of the work items.");
-                return List(ids.Select(i => ItemJson(FindItem(collection, (int)i), baseUrl, only, expand == "relations" || expand == "all")).ToList());
+                return List(ids.Select(i => ItemJson(FindItem(collection, (int)i), only, false)).ToList());
             }
 
             if (r0 == "wit" && r1 == "attachments" && post && n == 2)
@@ -327,10 +311,10 @@ namespace DevOpsServer
             if (r0 == "wit" && r1 == "attachments" && get && n == 3)
             {
                 return Guid.TryParse(rest[2], out var id) && collection.Attachments.TryGetValue(id, out var file) ? file.Bytes
-                    : throw new ApiException(404, $"TF401001: The attachment '{rest[2]}' does not exist.", "AttachmentNotFoundException");
+                    : throw new ApiException(404, $"TF401001: The attachment '{rest[2]}' does not exist.");
             }
 
-            throw new ApiException(404, $"No route answers {request.Method} {path}.", "NotFoundException");
+            throw new ApiException(404, $"No route answers {request.Method} {path}.");
         }
 
         private string Authenticate(string header)
@@ -360,12 +344,14 @@ namespace DevOpsServer
                 return known.Name;
             }
 
-            if (password != null && _data.Tokens.Contains(password))
+            // A token signs in as the user that owns it, whatever user name comes with it.
+            var owner = _data.Users.FirstOrDefault(u => password != null && u.Token == password);
+            if (owner != null)
             {
-                return "Personal Access Token user";
+                return owner.Name;
             }
 
-            throw new ApiException(401, $"TF400813: The user '{user}' is not authorized to access this resource.", "UnauthorizedRequestException");
+            throw new ApiException(401, $"TF400813: The user '{user}' is not authorized to access this resource.");
         }
 
         private static string Prefix(string host, string[] segments, int count)
@@ -375,31 +361,29 @@ namespace DevOpsServer
 
         private static object List(IEnumerable<object> items)
         {
-            var value = items.ToList();
-            return new { count = value.Count, value };
+            return new { value = items.ToList() };
         }
 
         private static Project FindProject(Collection collection, string name)
         {
             return collection.Projects.FirstOrDefault(p => p.Name.Equals(name, Ci) || p.Id.ToString().Equals(name, Ci))
-                ?? throw new ApiException(404, $"TF200016: The following project does not exist: {name}. Verify that the name of the project is correct and that the project exists on the specified Azure DevOps Server.", "ProjectDoesNotExistWithNameException");
+                ?? throw new ApiException(404, $"TF200016: The following project does not exist: {name}. Verify that the name of the project is correct and that the project exists on the specified Azure DevOps Server.");
         }
 
-        private static object ProjectJson(Project p, string baseUrl)
+        private static object ProjectJson(Project p)
         {
-            return new { id = p.Id, name = p.Name, description = p.Description, url = baseUrl + "/_apis/projects/" + p.Id, state = "wellFormed", revision = p.Revision };
+            return new { id = p.Id, name = p.Name };
         }
 
         private WitType FindType(string name)
         {
             return _data.Types.FirstOrDefault(t => t.Name.Equals(name, Ci))
-                ?? throw new ApiException(404, $"VS402323: Work item type {name} does not exist.", "WorkItemTypeNotFoundException");
+                ?? throw new ApiException(404, $"VS402323: Work item type {name} does not exist.");
         }
 
-        private object TypeJson(WitType t)
+        private static object TypeJson(WitType t)
         {
-            var fields = t.Fields.Select(i => new { referenceName = i.Ref, name = InstanceName(i), alwaysRequired = i.Required, defaultValue = i.Default });
-            return new { name = t.Name, referenceName = t.ReferenceName, description = t.Description, color = t.Color, fields = fields.ToList() };
+            return new { name = t.Name, fields = t.Fields.Select(i => new { referenceName = i.Ref }).ToList() };
         }
 
         private string InstanceName(Instance i)
@@ -411,7 +395,7 @@ namespace DevOpsServer
         {
             var json = new Dictionary<string, object>
             {
-                ["referenceName"] = i.Ref, ["name"] = InstanceName(i), ["alwaysRequired"] = i.Required, ["defaultValue"] = i.Default, ["helpText"] = i.Help
+                ["referenceName"] = i.Ref, ["name"] = InstanceName(i), ["alwaysRequired"] = i.Required, ["defaultValue"] = i.Default
             };
             if (allowedValues)
             {
@@ -423,31 +407,27 @@ namespace DevOpsServer
 
         public Field FindField(string name)
         {
-            return _data.Fields.FirstOrDefault(f => f.ReferenceName.Equals(name, Ci) || f.Name.Equals(name, Ci));
+            return _data.Fields.FirstOrDefault(f => f.ReferenceName.Equals(name, Ci));
         }
 
         private Field RequireField(string name, int status)
         {
-            return FindField(name) ?? throw new ApiException(status, $"TF51535: Cannot find field {name}.", "WorkItemFieldNotFoundException");
+            return FindField(name) ?? throw new ApiException(status, $"TF51535: Cannot find field {name}.");
         }
 
-        private object FieldJson(Field f, string baseUrl)
+        private object FieldJson(Field f)
         {
-            var operations = _data.OperationSets[f.Operations].Select(o => new { referenceName = "SupportedOperations." + o, name = _data.Operations[o] });
-            return new
-            {
-                name = f.Name, referenceName = f.ReferenceName, type = f.Type, readOnly = f.ReadOnly, description = f.Description,
-                supportedOperations = operations.ToList(), url = baseUrl + "/_apis/wit/fields/" + f.ReferenceName
-            };
+            var operations = _data.OperationSets[f.Operations].Select(o => new { referenceName = "SupportedOperations." + o });
+            return new { name = f.Name, referenceName = f.ReferenceName, type = f.Type, readOnly = f.ReadOnly, description = f.Description, supportedOperations = operations.ToList() };
         }
 
         private static Item FindItem(Collection collection, int id)
         {
             return collection.Items.TryGetValue(id, out var item) ? item
-                : throw new ApiException(404, $"TF401232: Work item {id} does not exist, or you do not have permissions to read it.", "WorkItemUnauthorizedAccessException");
+                : throw new ApiException(404, $"TF401232: Work item {id} does not exist, or you do not have permissions to read it.");
         }
 
-        private static object ItemJson(Item item, string baseUrl, List<string> only, bool relations)
+        private static object ItemJson(Item item, List<string> only, bool relations)
         {
             var fields = new Dictionary<string, object>();
             foreach (var pair in item.Fields.Where(p => only == null || only.Contains(p.Key, StringComparer.OrdinalIgnoreCase)))
@@ -455,13 +435,12 @@ namespace DevOpsServer
                 fields[pair.Key] = pair.Value is DateTime date ? FormatDate(date) : pair.Value;
             }
 
-            var json = new Dictionary<string, object> { ["id"] = item.Id, ["rev"] = item.Fields["System.Rev"], ["fields"] = fields };
+            var json = new Dictionary<string, object> { ["id"] = item.Id, ["fields"] = fields };
             if (relations && item.Relations.Count > 0)
             {
                 json["relations"] = item.Relations.Select(r => r.DeepClone()).ToList();
             }
 
-            json["url"] = baseUrl + "/_apis/wit/workItems/" + item.Id;
             return json;
         }
 
@@ -521,12 +500,12 @@ namespace DevOpsServer
                     var field = FindField(name);
                     if (field == null || !item.Type.Fields.Any(i => i.Ref.Equals(field.ReferenceName, Ci)))
                     {
-                        throw new ApiException(400, $"TF51535: Cannot find field {name}.", "WorkItemFieldNotFoundException");
+                        throw new ApiException(400, $"TF51535: Cannot find field {name}.");
                     }
 
                     if (field.ReadOnly)
                     {
-                        throw new ApiException(400, $"TF401326: Invalid field status 'ReadOnly' for field '{field.ReferenceName}'.", "RuleValidationException");
+                        throw new ApiException(400, $"TF401326: Invalid field status 'ReadOnly' for field '{field.ReferenceName}'.");
                     }
 
                     var text = value is JsonValue v ? (v.GetValueKind() == JsonValueKind.String ? (string)v : v.ToJsonString()) : null;
@@ -536,13 +515,13 @@ namespace DevOpsServer
                     }
 
                     // Removing, or setting null or an empty string, clears the field.
-                    if (op == "remove" || ((op == "add" || op == "replace") && string.IsNullOrEmpty(text)))
+                    if (op == "remove" || (op == "add" && string.IsNullOrEmpty(text)))
                     {
                         item.Fields.Remove(field.ReferenceName);
                         continue;
                     }
 
-                    if (op == "add" || op == "replace")
+                    if (op == "add")
                     {
                         item.Fields[field.ReferenceName] = Coerce(field, text);
                         continue;
@@ -571,11 +550,16 @@ namespace DevOpsServer
         private static JsonObject Relation(Collection collection, JsonNode value)
         {
             var relation = value?.DeepClone() as JsonObject;
-            var rel = (string)relation?["rel"];
-            var url = (string)relation?["url"];
-            if (string.IsNullOrEmpty(rel) || string.IsNullOrEmpty(url))
+            if (!"AttachedFile".Equals((string)relation?["rel"], Ci))
             {
-                throw new ApiException(400, "A relation needs a rel and a url.");
+                throw new ApiException(400, "Only AttachedFile relations can be added.");
+            }
+
+            var url = (string)relation["url"] ?? "";
+            var last = url.Split('?')[0].TrimEnd('/');
+            if (!Guid.TryParse(last.Substring(last.LastIndexOf('/') + 1), out var id) || !collection.Attachments.TryGetValue(id, out var file))
+            {
+                throw new ApiException(400, $"TF401001: The attachment '{url}' does not exist.");
             }
 
             var attributes = relation["attributes"] as JsonObject;
@@ -584,23 +568,10 @@ namespace DevOpsServer
                 relation["attributes"] = attributes = new JsonObject();
             }
 
-            if (rel.Equals("AttachedFile", Ci))
-            {
-                var last = url.Split('?')[0].TrimEnd('/');
-                last = last.Substring(last.LastIndexOf('/') + 1);
-                if (!Guid.TryParse(last, out var id) || !collection.Attachments.TryGetValue(id, out var file))
-                {
-                    throw new ApiException(400, $"TF401001: The attachment '{url}' does not exist.", "AttachmentNotFoundException");
-                }
-
-                attributes["name"] = file.Name;
-                attributes["resourceSize"] = file.Bytes.Length;
-                attributes["resourceCreatedDate"] = FormatDate(file.Created);
-                attributes["resourceModifiedDate"] = FormatDate(file.Created);
-                attributes["authorizedDate"] = FormatDate(DateTime.UtcNow);
-                attributes["revisedDate"] = "9999-01-01T00:00:00Z";
-            }
-
+            attributes["name"] = file.Name;
+            attributes["resourceSize"] = file.Bytes.Length;
+            attributes["resourceCreatedDate"] = FormatDate(file.Created);
+            attributes["resourceModifiedDate"] = FormatDate(file.Created);
             return relation;
         }
 
@@ -611,32 +582,22 @@ namespace DevOpsServer
                 item.Fields.TryGetValue(instance.Ref, out var value);
                 if (instance.Required && value == null)
                 {
-                    throw new ApiException(400, $"TF401320: Rule Error for field {InstanceName(instance)}. Error code: Required, InvalidEmpty.", "RuleValidationException");
+                    throw new ApiException(400, $"TF401320: Rule Error for field {InstanceName(instance)}. Error code: Required, InvalidEmpty.");
                 }
 
-                if (value != null && instance.Allowed != null)
+                if (value != null && instance.Allowed != null && !instance.Allowed.Contains(Text(value)))
                 {
-                    // A listed value is stored as the list spells it.
-                    var allowed = instance.Allowed.FirstOrDefault(a => a.Equals(Text(value), Ci))
-                        ?? throw new ApiException(400, $"TF401320: Rule Error for field {InstanceName(instance)}. Error code: InvalidListValue.", "RuleValidationException");
-                    item.Fields[instance.Ref] = value is string ? allowed : value;
+                    throw new ApiException(400, $"TF401320: Rule Error for field {InstanceName(instance)}. Error code: InvalidListValue.");
                 }
             }
         }
 
-        private object Query(Collection collection, string text, string baseUrl)
+        private object Query(Collection collection, string text)
         {
             var wiql = new Wiql(text, this);
             var items = collection.Items.Values.Where(wiql.Matches).ToList();
             items.Sort(wiql.Compare);
-            object Column(Field f) => new { referenceName = f.ReferenceName, name = f.Name, url = baseUrl + "/_apis/wit/fields/" + f.ReferenceName };
-            return new
-            {
-                queryType = "flat", queryResultType = "workItem", asOf = FormatDate(DateTime.UtcNow),
-                columns = (wiql.Columns ?? _data.Fields).Select(Column).ToList(),
-                sortColumns = wiql.Order.Select(o => new { field = Column(o.Field), descending = o.Descending }).ToList(),
-                workItems = items.Select(i => new { id = i.Id, url = baseUrl + "/_apis/wit/workItems/" + i.Id }).ToList()
-            };
+            return new { workItems = items.Select(i => new { id = i.Id }).ToList() };
         }
 
         // Converts a text (a JSON value or a WIQL literal) to the stored type of the field.
@@ -691,7 +652,7 @@ namespace DevOpsServer
                     break;
             }
 
-            return value ?? throw new ApiException(400, $"The value '{text}' is not valid for field '{field.ReferenceName}' of type '{field.Type}'.", "WorkItemFieldInvalidException");
+            return value ?? throw new ApiException(400, $"The value '{text}' is not valid for field '{field.ReferenceName}' of type '{field.Type}'.");
         }
 
         public static string Text(object value)

@@ -23,10 +23,9 @@ namespace DevOpsServer
             Expect("select");
             if (!Accept("*"))
             {
-                Columns = new List<Field>();
                 do
                 {
-                    Columns.Add(ReadField());
+                    ReadField();
                 }
                 while (Accept(","));
             }
@@ -78,9 +77,6 @@ namespace DevOpsServer
             public bool Empty;
             public object Value;
         }
-
-        // Null for "Select *".
-        public List<Field> Columns { get; }
 
         public List<Sort> Order { get; } = new List<Sort>();
 
@@ -191,7 +187,7 @@ namespace DevOpsServer
 
             var name = token.StartsWith("[") ? token.Substring(1) : token;
             return _server.FindField(name)
-                ?? throw new ApiException(400, $"TF51005: The query references a field that does not exist. The error is caused by «{name}».", "WorkItemFieldNotFoundException");
+                ?? throw new ApiException(400, $"TF51005: The query references a field that does not exist. The error is caused by «{name}».");
         }
 
         private void Tokenize(string query)
@@ -290,7 +286,7 @@ namespace DevOpsServer
 
         private static ApiException Error(string message)
         {
-            return new ApiException(400, "TF51006: The query statement is not valid. " + message, "WiqlParseException");
+            return new ApiException(400, "TF51006: The query statement is not valid. " + message);
         }
     }
 }

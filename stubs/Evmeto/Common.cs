@@ -1,9 +1,7 @@
 // Stand-in for the maker's integration-module SDK: value conversion, filters and PowerShell literals.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Language;
 
@@ -50,7 +48,7 @@ namespace Evmeto.IntegrationModule.Common
             }
             else if (type.IsEnum)
             {
-                result = text != null ? Enum.Parse(type, text, true) : Enum.ToObject(type, value);
+                result = Enum.Parse(type, text, true);
             }
             else
             {
@@ -142,15 +140,8 @@ namespace Evmeto.IntegrationModule.Common
                     return flag ? "$true" : "$false";
                 case DateTime date:
                     return "[datetime]'" + date.ToString("o", CultureInfo.InvariantCulture) + "'";
-                case string _:
-                case char _:
-                case Guid _:
-                case Enum _:
-                    return "'" + CodeGeneration.EscapeSingleQuotedStringContent(arg.ToString()) + "'";
                 case IFormattable number when arg.GetType().IsPrimitive || arg is decimal:
                     return number.ToString(null, CultureInfo.InvariantCulture);
-                case IEnumerable items:
-                    return "@(" + string.Join(", ", items.Cast<object>().Select(item => Format(format, item, formatProvider))) + ")";
                 default:
                     return "'" + CodeGeneration.EscapeSingleQuotedStringContent(arg.ToString()) + "'";
             }

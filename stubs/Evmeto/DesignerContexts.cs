@@ -238,9 +238,7 @@ namespace Evmeto.IntegrationModule.Discovery
 
         public ICommandActivityBuilder ToConstantValue(object value)
         {
-            // As a command argument, [datetime]'...' and -5 would be read as strings unless bracketed.
-            var literal = string.Format(new PowerShellFormatProvider(), "{0}", value);
-            return Bind(literal.StartsWith("[") || literal.StartsWith("-") ? "(" + literal + ")" : literal);
+            return Bind(string.Format(new PowerShellFormatProvider(), "{0}", value));
         }
 
         public ICommandActivityBuilder ToHashTableExpression(IFormatProvider formatProvider)

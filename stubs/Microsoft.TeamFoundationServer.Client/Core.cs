@@ -13,15 +13,10 @@ namespace Microsoft.TeamFoundation.Core.WebApi
         public Guid Id { get; set; }
 
         public string Name { get; set; }
-
-        public string Url { get; set; }
     }
 
     public class TeamProjectCollection : TeamProjectCollectionReference
     {
-        public string Description { get; set; }
-
-        public string State { get; set; }
     }
 
     public class TeamProjectReference
@@ -29,14 +24,6 @@ namespace Microsoft.TeamFoundation.Core.WebApi
         public Guid Id { get; set; }
 
         public string Name { get; set; }
-
-        public string Description { get; set; }
-
-        public string Url { get; set; }
-
-        public string State { get; set; }
-
-        public long Revision { get; set; }
     }
 
     public class TeamProject : TeamProjectReference

@@ -120,10 +120,7 @@ namespace Microsoft.VisualStudio.Services.WebApi
         public VssServiceResponseException(HttpStatusCode code, string message, Exception innerException)
             : base(message, innerException)
         {
-            HttpStatusCode = code;
         }
-
-        public HttpStatusCode HttpStatusCode { get; }
     }
 }
 
@@ -132,11 +129,7 @@ namespace Microsoft.VisualStudio.Services.WebApi.Patch
     public enum Operation
     {
         Add,
-        Remove,
-        Replace,
-        Move,
-        Copy,
-        Test
+        Remove
     }
 }
 
@@ -152,8 +145,6 @@ namespace Microsoft.VisualStudio.Services.WebApi.Patch.Json
         public Patch.Operation Operation { get; set; }
 
         public string Path { get; set; }
-
-        public string From { get; set; }
 
         public object Value { get; set; }
     }

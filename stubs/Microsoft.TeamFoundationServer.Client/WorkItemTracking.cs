@@ -107,7 +107,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
         String,
         Integer,
         DateTime,
-        PlainText,
         Html,
         TreePath,
         History,
@@ -123,24 +122,16 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
     public enum WorkItemExpand
     {
         None,
-        Relations,
-        Fields,
-        Links,
-        All
+        Relations
     }
 
     public enum WorkItemTypeFieldsExpandLevel
     {
-        None,
-        AllowedValues,
-        DependentFields,
-        All
+        AllowedValues
     }
 
     public class WorkItemFieldOperation
     {
-        public string Name { get; set; }
-
         public string ReferenceName { get; set; }
     }
 
@@ -157,8 +148,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
         public string Description { get; set; }
 
         public IList<WorkItemFieldOperation> SupportedOperations { get; set; } = new List<WorkItemFieldOperation>();
-
-        public string Url { get; set; }
     }
 
     public class WorkItemTypeFieldInstance
@@ -172,17 +161,11 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
         public string DefaultValue { get; set; }
 
         public string[] AllowedValues { get; set; }
-
-        public string HelpText { get; set; }
     }
 
     public class WorkItemType
     {
         public string Name { get; set; }
-
-        public string ReferenceName { get; set; }
-
-        public string Description { get; set; }
 
         public IEnumerable<WorkItemTypeFieldInstance> Fields { get; set; }
     }
@@ -200,20 +183,14 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
     {
         public int? Id { get; set; }
 
-        public int? Rev { get; set; }
-
         public IDictionary<string, object> Fields { get; set; } = new Dictionary<string, object>();
 
         public IList<WorkItemRelation> Relations { get; set; }
-
-        public string Url { get; set; }
     }
 
     public class WorkItemReference
     {
         public int Id { get; set; }
-
-        public string Url { get; set; }
     }
 
     public class Wiql
@@ -238,21 +215,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models
 
     public class WorkItemDelete
     {
-        public int? Id { get; set; }
-
-        public int? Code { get; set; }
-
-        public string DeletedBy { get; set; }
-
-        public string DeletedDate { get; set; }
-
-        public string Name { get; set; }
-
-        public string Project { get; set; }
-
-        public string Type { get; set; }
-
-        public string Url { get; set; }
     }
 
     public class AttachmentReference
