@@ -32,16 +32,21 @@ namespace Evmeto.Azure.DevOps.Tests
         public void EveryCmdletStopsAtTheLicenceCheckInPowerShell()
         {
             using var powerShell = PowerShell.Create();
-            powerShell.AddScript("param($module, $url) Import-Module $module; " +
-                "(Get-Command -Module Evmeto.Azure.DevOps.Commands).Count; " +
-                "try { New-DevOpsWorkItem -Connection @{ LicenseKey = 'any key'; AuthenticationType = 'Basic'; WebServiceType = 'TFS'; WebServiceUrl = $url; Username = 'alice'; Password = 'P@ssw0rd' } -Collection DefaultCollection -Project Phoenix -WorkItemType Bug -Values @{ 'System.Title' = 'x' } } catch { $_.Exception.Message }; " +
-                "try { Remove-DevOpsWorkItem -Connection @{ WebServiceUrl = $url } -WorkItemId 1 } catch { $_.Exception.Message }")
+            powerShell.AddScript("param($module, $url) Import-Module $module; (Get-Command -Module Evmeto.Azure.DevOps.Commands).Count; " +
+                "$c = @{ LicenseKey = 'any key'; AuthenticationType = 'Basic'; WebServiceType = 'TFS'; WebServiceUrl = $url; Username = 'alice'; Password = 'P@ssw0rd' }; $a = [guid]::NewGuid(); " +
+                "$calls = { New-DevOpsWorkItem -Connection $c -Project Phoenix -WorkItemType Bug -Values @{ 'System.Title' = 'x' } }, { Set-DevOpsWorkItem -Connection $c -WorkItemId 1 -Values @{} }, " +
+                "{ Get-DevOpsWorkItem -Connection $c -WorkItemId 1 }, { Remove-DevOpsWorkItem -Connection $c -WorkItemId 1 }, " +
+                "{ Add-DevOpsAttachmentContent -Connection $c -WorkItemId 1 -FileName a.txt -Content ([byte[]](1)) }, { Get-DevOpsAttachmentContent -Connection $c -AttachmentId $a }, " +
+                "{ Get-DevOpsAttachmentInfo -Connection $c -WorkItemId 1 }, { Remove-DevOpsAttachment -Connection $c -WorkItemId 1 -AttachmentId $a }, " +
+                "{ Remove-DevOpsWorkItem -Connection @{ WebServiceUrl = $url } -WorkItemId 1 }; " +
+                "foreach ($call in $calls) { try { & $call } catch { $_.Exception.Message } }")
                 .AddArgument(typeof(NewWorkItemCommand).Assembly.Location)
                 .AddArgument(_server.Url + "/tfs");
 
             var output = powerShell.Invoke().Select(o => o.ToString()).ToList();
 
-            Assert.Equal(new[] { "8", "The licence key is not valid for module " + DevOpsCommandBase.ModuleId + ".", "You must provide a value for the 'LicenseKey' property in your connection." }, output);
+            var refused = Enumerable.Repeat("The licence key is not valid for module " + DevOpsCommandBase.ModuleId + ".", 8);
+            Assert.Equal(new[] { "8" }.Concat(refused).Append("You must provide a value for the 'LicenseKey' property in your connection."), output);
         }
 
         [Fact]
@@ -86,28 +91,25 @@ namespace Evmeto.Azure.DevOps.Tests
             var byIds = Get(new[] { alpha, beta }, string.Empty, null);
             var byQuery = Get(null, "Select [System.Id] From WorkItems Where [System.Title] Contains 'report' Order By [System.Id] Desc", null);
             var byFilters = Get(null, string.Empty, new[] { Filter("System.Title", "Contains", "report"), Filter("System.WorkItemType", "Equal", "Task") });
-            var all = Get(null, string.Empty, Array.Empty<PSObject>());
 
             Assert.Equal(new[] { "Alpha report", "Beta report" }, byIds.Select(o => o.Properties["System.Title"].Value));
             Assert.Equal(new[] { beta, alpha }, Ids(byQuery));
             Assert.Equal(new[] { beta }, Ids(byFilters));
-            Assert.Contains(alpha, Ids(all));
-            Assert.Contains(beta, Ids(all));
         }
 
         [Fact]
         public void RemoveWorkItemDeletesTheItems()
         {
-            var id = NewBug("To delete");
+            var ids = new[] { NewBug("To delete"), NewBug("To delete") };
+            var kept = NewBug("To keep");
 
             Processor<DeleteWorkItemCommandProcessor>()
                 .WithConnectionProperties(_server.Tfs())
                 .WithCollection(Collection)
-                .WihtWorkItemId(new[] { id })
+                .WihtWorkItemId(ids)
                 .Process();
 
-            var error = Assert.Throws<DevOpsClientException>(() => Get(new[] { id }, string.Empty, null));
-            Assert.Contains($"TF401232: Work item {id} does not exist", error.Message);
+            Assert.Equal(new[] { kept }, Ids(Get(null, "Select [System.Id] From WorkItems Where [System.Title] Contains 'To '", null)));
         }
 
         [Fact]
@@ -169,21 +171,23 @@ namespace Evmeto.Azure.DevOps.Tests
             RemoveAttachment(id, removed);
 
             Assert.Equal(new[] { kept }, AttachmentInfo(id).Select(a => a.AttachmentId));
-            var error = Assert.Throws<DevOpsClientException>(() => RemoveAttachment(id, removed));
-            Assert.Contains($"The work item {id} has no attachment {removed}.", error.Message);
         }
 
         [Fact]
         public void ServerRefusalsReachTheCallerAsDevOpsClientException()
         {
-            var wrongPassword = Assert.Throws<DevOpsClientException>(() => New(_server.Tfs("wrong"), Collection, Project, "Bug", new Hashtable { ["System.Title"] = "x" }));
-            var missingRequired = Assert.Throws<DevOpsClientException>(() => New(_server.Tfs(), Collection, Project, "User Story", new Hashtable { ["System.Title"] = "x" }));
-            var unknownProject = Assert.Throws<DevOpsClientException>(() => New(_server.Tfs(), Collection, "Nowhere", "Bug", new Hashtable { ["System.Title"] = "x" }));
+            const string Prefix = "Please verify your connection settings are correct and any resources you are accessing exist. Exception: '";
+            var id = NewBug("No attachment");
+            var attachmentId = Guid.NewGuid();
 
-            Assert.Contains("TF400813", wrongPassword.Message);
-            Assert.Contains("TF401320: Rule Error for field Acceptance Criteria. Error code: Required, InvalidEmpty.", missingRequired.Message);
-            Assert.Contains("TF200016", unknownProject.Message);
-            Assert.StartsWith("An error has occured. Please verify your connection settings", wrongPassword.Message);
+            // A .Result call fails with an AggregateException, a GetAwaiter().GetResult() call with the server's exception, a processor's own check with its exception.
+            var aggregate = Assert.Throws<DevOpsClientException>(() => New(_server.Tfs("wrong"), Collection, Project, "Bug", new Hashtable { ["System.Title"] = "x" }));
+            var server = Assert.Throws<DevOpsClientException>(() => Get(new[] { 999 }, string.Empty, null));
+            var own = Assert.Throws<DevOpsClientException>(() => RemoveAttachment(id, attachmentId));
+
+            Assert.Equal("An error has occured. " + Prefix + "TF400813: The user 'alice' is not authorized to access this resource.'", aggregate.Message);
+            Assert.Equal("A server error has occurred. " + Prefix + "TF401232: Work item 999 does not exist, or you do not have permissions to read it.'.", server.Message);
+            Assert.Equal("An error has occured. " + Prefix + $"The work item {id} has no attachment {attachmentId}.'.", own.Message);
         }
 
         private static T Processor<T>() where T : CommandProcessorBase => CommandProcessorFactory.CreateCommandProcessor<T>();

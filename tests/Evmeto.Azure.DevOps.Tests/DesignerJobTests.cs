@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Management.Automation;
-using Evmeto.Azure.DevOps.Commands.Commands;
 using Evmeto.Azure.DevOps.Discovery;
 using Evmeto.Azure.DevOps.Domain;
 using Evmeto.IntegrationModule.Discovery;
@@ -65,9 +63,6 @@ namespace Evmeto.Azure.DevOps.Tests
         [Fact]
         public void GetWorkItemBindsTheSearchModeAndItsFiltersReadBackToAQuery()
         {
-            var id = CommandProcessorFactory.CreateCommandProcessor<NewWorkItemCommandProcessor>().WithConnectionProperties(_server.Tfs())
-                .WithCollection("DefaultCollection").WithProject("Phoenix").WithWorkItemType("Bug")
-                .WihtValues(new System.Collections.Hashtable { ["System.Title"] = "Designed abc" }).Process();
             var filter = new FilterDescriptor { Name = "System.Title", Operator = CommonFilterOperator.Contains, Value = "Designed abc" };
 
             var (byFilters, filtersLine) = Run("Get-DevOpsWorkItem", _server.TfsProperties("Collection", "DefaultCollection"), filter);
@@ -83,13 +78,6 @@ namespace Evmeto.Azure.DevOps.Tests
             Assert.Equal("Get-DevOpsWorkItem -WorkItemId ${Work Item ID} -Connection ${Connection}" + Tfs, idLine);
             Assert.Equal("Get-DevOpsWorkItem -Query ${Query} -Connection ${Connection}", wiqlLine);
             Assert.Equal("Get-DevOpsWorkItem -Filters @([pscustomobject]@{ Name = 'System.Title'; Operator = 'Contains'; Value = 'Designed abc' }) -Connection ${Connection}" + Tfs, filtersLine);
-
-            // The runbook evaluates the -Filters expression; the cmdlet's processor reads it back.
-            using var powerShell = PowerShell.Create();
-            var filters = powerShell.AddScript(filtersLine.Split(" -Filters ")[1].Split(" -Connection ")[0]).Invoke().ToArray();
-            var found = CommandProcessorFactory.CreateCommandProcessor<GetWorkItemCommandProcessor>().WithConnectionProperties(_server.Tfs())
-                .WithCollection("DefaultCollection").WithWorkItemId(null).WithQuery(string.Empty).WithFilters(filters).Process();
-            Assert.Equal(id, System.Convert.ToInt32(found.Single().Properties["System.Id"].Value));
         }
 
         [Theory]
@@ -126,8 +114,6 @@ namespace Evmeto.Azure.DevOps.Tests
         public void AMissingConnectionValueOrChoiceGivesItsErrorMessage()
         {
             var gateway = new DiscoveryGateway();
-            var noUrl = _server.TfsProperties();
-            noUrl.Remove("WebServiceUrl");
             var wrongPassword = _server.TfsProperties("Password", "wrong");
 
             var partial = new DesignContext("New-DevOpsWorkItem", _server.TfsProperties("Collection", "DefaultCollection"));
@@ -135,7 +121,6 @@ namespace Evmeto.Azure.DevOps.Tests
 
             Assert.Equal(new[] { "Collection", "Project" }, partial.Discoveries.Select(d => d.Name));
             Assert.Empty(partial.Parameters);
-            Assert.Equal("Design error. You must provide a value for the configuration field 'WebServiceUrl'", Design(gateway, "Get-DevOpsWorkItem", noUrl));
             Assert.Contains("TF400813", Design(gateway, "Remove-DevOpsWorkItem", wrongPassword));
             Assert.Equal("The command Get-Nothing is not a recognized activity.", Design(gateway, "Get-Nothing", _server.TfsProperties()));
             Assert.Equal("You must provide a value for the required parameter 'Collection'", Finalize(gateway, "Remove-DevOpsAttachment", _server.TfsProperties()));

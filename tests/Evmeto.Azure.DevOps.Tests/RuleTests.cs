@@ -159,17 +159,6 @@ namespace Evmeto.Azure.DevOps.Tests
             Assert.Equal(("Personal Access Token", "TFS", "http://h/tfs", null, "t"), (properties.AuthenticationType, properties.WebServiceType, properties.WebServiceUrl, properties.UserName, properties.PersonalAccessToken));
         }
 
-        private static Dictionary<string, string> Properties(params string[] keyValues)
-        {
-            var properties = new Dictionary<string, string>();
-            for (var i = 0; i < keyValues.Length; i += 2)
-            {
-                properties[keyValues[i]] = keyValues[i + 1];
-            }
-
-            return properties;
-        }
-
         private sealed class ConnectionProbe : DevOpsCommandBase
         {
             public ConnectionProperties Read(Hashtable connection)

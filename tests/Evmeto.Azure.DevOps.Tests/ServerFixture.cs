@@ -53,11 +53,11 @@ namespace Evmeto.Azure.DevOps.Tests
         /// <summary>
         /// The designer's properties for the same two connections.
         /// </summary>
-        public Dictionary<string, string> TfsProperties(params string[] keyValues) => Properties(keyValues,
-            "AuthenticationType", "Basic", "WebServiceType", "TFS", "WebServiceUrl", Url + "/tfs", "Username", "alice", "Password", "P@ssw0rd");
+        public Dictionary<string, string> TfsProperties(params string[] keyValues) => Properties(new[]
+            { "AuthenticationType", "Basic", "WebServiceType", "TFS", "WebServiceUrl", Url + "/tfs", "Username", "alice", "Password", "P@ssw0rd" }.Concat(keyValues).ToArray());
 
-        public Dictionary<string, string> DevOpsProperties(params string[] keyValues) => Properties(keyValues,
-            "AuthenticationType", "Personal Access Token", "WebServiceType", "DevOps", "WebServiceUrl", Url + "/fabrikam", "PersonalAccessToken", Token);
+        public Dictionary<string, string> DevOpsProperties(params string[] keyValues) => Properties(new[]
+            { "AuthenticationType", "Personal Access Token", "WebServiceType", "DevOps", "WebServiceUrl", Url + "/fabrikam", "PersonalAccessToken", Token }.Concat(keyValues).ToArray());
 
         public static PSObject Filter(string name, string @operator, object value)
         {
@@ -68,15 +68,15 @@ namespace Evmeto.Azure.DevOps.Tests
             return filter;
         }
 
-        private static Dictionary<string, string> Properties(string[] keyValues, params string[] connection)
+        /// <summary>
+        /// Designer properties from key, value pairs; a later pair overrides an earlier one.
+        /// </summary>
+        public static Dictionary<string, string> Properties(params string[] keyValues)
         {
             var properties = new Dictionary<string, string>();
-            foreach (var pairs in new[] { connection, keyValues })
+            for (var i = 0; i < keyValues.Length; i += 2)
             {
-                for (var i = 0; i < pairs.Length; i += 2)
-                {
-                    properties[pairs[i]] = pairs[i + 1];
-                }
+                properties[keyValues[i]] = keyValues[i + 1];
             }
 
             return properties;
