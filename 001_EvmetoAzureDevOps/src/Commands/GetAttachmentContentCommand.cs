@@ -29,9 +29,8 @@ namespace Evmeto.Azure.DevOps.Commands
                                                 .WithAttachmentId(AttachmentId)
                                                 .Process();
 
-            // With enumeration on, a byte-array result is written to the pipeline one byte at a
-            // time. Wrap the output in @() or use -NoEnumerate if the caller needs a single array.
-            WriteObject(result, true);
+            // The content is written as one byte array, not one pipeline object per byte.
+            WriteObject(result);
         }
     }
 }

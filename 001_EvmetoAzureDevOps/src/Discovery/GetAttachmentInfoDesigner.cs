@@ -51,11 +51,12 @@ namespace Evmeto.Azure.DevOps.Discovery
                 .WithDataType(typeof(DateTime))
                 .WithOperators(FilterOperator.DateTimeComparison);
             
-            // Content length is typed as long but takes the date-time comparison operators.
+            // Content length is a number, so it takes the equality and numeric comparison operators.
             context.AddFilter("contentLength")
                 .WithDisplayName("Content Length")
                 .WithDataType(typeof(long))
-                .WithOperators(FilterOperator.DateTimeComparison);
+                .WithOperators(FilterOperator.Equality | FilterOperator.Inequality | FilterOperator.GreaterThan | FilterOperator.LessThan
+                               | FilterOperator.GreaterThanOrEqual | FilterOperator.LessThanOrEqual);
 
             context.AddFilter("comment")
                 .WithDisplayName("Comment")
