@@ -1,6 +1,7 @@
 using Evmeto.Azure.DevOps.Library;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
@@ -297,7 +298,7 @@ namespace Evmeto.Azure.DevOps.Commands.Domain
                         {
                             return "''";
                         }
-                        return ValueConverter.Convert<int>(fieldValue).ToString();
+                        return ValueConverter.Convert<int>(fieldValue).ToString(CultureInfo.InvariantCulture);
                     case FieldType.Double:
                         if (fieldValue == null)
                         {
@@ -308,9 +309,9 @@ namespace Evmeto.Azure.DevOps.Commands.Domain
                             return "''";
                         }
                         // The double is converted through decimal before formatting.
-                        return $"{ValueConverter.Convert<decimal>(fieldValue)}";
+                        return ValueConverter.Convert<decimal>(fieldValue).ToString(CultureInfo.InvariantCulture);
                     case FieldType.Guid:
-                        return ValueConverter.Convert<Guid>(fieldValue).ToString();
+                        return $"'{ValueConverter.Convert<Guid>(fieldValue)}'";
                     default:
                         var tmp = ValueConverter.Convert<string>(fieldValue);
                         // Single quotes are doubled so the value stays one quoted literal: O'Brien

@@ -162,9 +162,9 @@ namespace DevOpsServer
             var token = Next();
             var quoted = token.StartsWith("'");
             condition.Text = quoted ? token.Substring(1) : token;
-            if (!quoted && !bool.TryParse(token, out _) && !Guid.TryParse(token, out _) && !double.TryParse(token, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+            if (!quoted && !bool.TryParse(token, out _) && !double.TryParse(token, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
             {
-                throw Error($"Expecting a value (a quoted string, a number, True, False or a GUID) after '{condition.Operator}', found '{token}'.");
+                throw Error($"Expecting a value (a quoted string, a number, True or False) after '{condition.Operator}', found '{token}'.");
             }
 
             // '' stands for "no value"; contains tests work on the text as written.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Management.Automation;
 using System.Text;
@@ -86,15 +87,20 @@ namespace Evmeto.Azure.DevOps.Tests
         public void GetWorkItemReadsByIdsByWiqlAndByFilters()
         {
             var alpha = NewBug("Alpha report");
-            var beta = New(_server.Tfs(), Collection, Project, "Task", new Hashtable { ["System.Title"] = "Beta report" }).Value;
+            var beta = New(_server.Tfs(), Collection, Project, "Task", new Hashtable { ["System.Title"] = "Beta report", ["Microsoft.VSTS.Scheduling.RemainingWork"] = 1.5 }).Value;
 
             var byIds = Get(new[] { alpha, beta }, string.Empty, null);
             var byQuery = Get(null, "Select [System.Id] From WorkItems Where [System.Title] Contains 'report' Order By [System.Id] Desc", null);
             var byFilters = Get(null, string.Empty, new[] { Filter("System.Title", "Contains", "report"), Filter("System.WorkItemType", "Equal", "Task") });
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+            var byFraction = Get(null, string.Empty, new[] { Filter("System.Title", "Contains", "report"), Filter("Microsoft.VSTS.Scheduling.RemainingWork", "Equal", 1.5) });
+            CultureInfo.CurrentCulture = culture;
 
             Assert.Equal(new[] { "Alpha report", "Beta report" }, byIds.Select(o => o.Properties["System.Title"].Value));
             Assert.Equal(new[] { beta, alpha }, Ids(byQuery));
             Assert.Equal(new[] { beta }, Ids(byFilters));
+            Assert.Equal(new[] { beta }, Ids(byFraction));
         }
 
         [Fact]

@@ -53,7 +53,7 @@ namespace Evmeto.Azure.DevOps.Tests
             var query = QueryBuilder.Build(filters, Fields);
 
             Assert.Equal("Select * From WorkItems Where [System.Title] = 'O''Brien' AND [Custom.Blocked] = True AND [System.CreatedDate] > '2020-01-02T08:00:00.0000000Z' " +
-                         $"AND [System.CreatedDate] = '' AND [System.Id] = '' AND [Work] < 2.5 AND [Work] = '' AND [Custom.ExternalId] = {externalId} AND [UnknownField] = '5'", query);
+                         $"AND [System.CreatedDate] = '' AND [System.Id] = '' AND [Work] < 2.5 AND [Work] = '' AND [Custom.ExternalId] = '{externalId}' AND [UnknownField] = '5'", query);
         }
 
         [Fact]
