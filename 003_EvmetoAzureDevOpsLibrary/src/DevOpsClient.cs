@@ -263,7 +263,7 @@ namespace Evmeto.Azure.DevOps.Library
             var vssConnection = GetVssConnection(ServerUrl.TrimEnd('/') + "/" + collectionName);
             var workItemTrackingHttpClient = vssConnection.GetClient<WorkItemTrackingHttpClient>();
 
-            var stream = workItemTrackingHttpClient.GetAttachmentContentAsync(attachmentId).Result;
+            using (var stream = workItemTrackingHttpClient.GetAttachmentContentAsync(attachmentId).Result)
             using (var memoryStream = new MemoryStream())
             {
                 stream.CopyTo(memoryStream);
@@ -289,7 +289,7 @@ namespace Evmeto.Azure.DevOps.Library
             var vssConnection = GetVssConnection(ServerUrl.TrimEnd('/') + "/" + collectionName);
             var workItemTrackingHttpClient = vssConnection.GetClient<WorkItemTrackingHttpClient>();
 
-            var stream = workItemTrackingHttpClient.GetAttachmentContentAsync(attachmentId).Result;
+            using (var stream = workItemTrackingHttpClient.GetAttachmentContentAsync(attachmentId).Result)
             // FileMode.Create overwrites an existing file at this path.
             using (var fileStream = new FileStream(fileFullPath, FileMode.Create, FileAccess.ReadWrite))
             {
