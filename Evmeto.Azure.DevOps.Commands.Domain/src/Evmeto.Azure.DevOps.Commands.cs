@@ -164,8 +164,8 @@ namespace Evmeto.Azure.DevOps.Commands.Domain
             // Match only relations of type "AttachedFile" (case-insensitive) whose URL ends in the
             // requested id. Returns null when the item has no relations or none match.
             return workItem.Relations.FirstOrDefault(x => x.Rel.Equals("AttachedFile", StringComparison.OrdinalIgnoreCase)
-                                                       && x.Url.TryParseAttachmentIdFromUrl(out var tmp)
-                                                       && attachmentId == tmp);
+                                                       && x.Url.TryParseAttachmentIdFromUrl(out var id)
+                                                       && attachmentId == id);
         }
 
         public static bool TryParseAttachmentIdFromUrl(this string url, out Guid result)
@@ -313,11 +313,11 @@ namespace Evmeto.Azure.DevOps.Commands.Domain
                     case FieldType.Guid:
                         return $"'{ValueConverter.Convert<Guid>(fieldValue)}'";
                     default:
-                        var tmp = ValueConverter.Convert<string>(fieldValue);
+                        var text = ValueConverter.Convert<string>(fieldValue);
                         // Single quotes are doubled so the value stays one quoted literal: O'Brien
                         // becomes 'O''Brien'. A null result gives ''.
-                        tmp = tmp?.Replace("'", "''");
-                        return "'" + tmp + "'";
+                        text = text?.Replace("'", "''");
+                        return "'" + text + "'";
                 }
             }
 
@@ -347,7 +347,7 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
             return this;
         }
 
-        public DeleteWorkItemCommandProcessor WihtWorkItemId(int[] workItemId)
+        public DeleteWorkItemCommandProcessor WithWorkItemId(int[] workItemId)
         {
             _workItemId = workItemId;
             return this;
@@ -394,7 +394,7 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
     public sealed class GetAttachmentContentCommandProcessor :CommandProcessorBase
     {
         private string _collection;
-        private Guid _atachmentId;
+        private Guid _attachmentId;
 
         public GetAttachmentContentCommandProcessor WithConnectionProperties(ConnectionProperties connectionProperties)
         {
@@ -410,7 +410,7 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
 
         public GetAttachmentContentCommandProcessor WithAttachmentId(Guid attachmentId)
         {
-            _atachmentId = attachmentId;
+            _attachmentId = attachmentId;
             return this;
         }
 
@@ -419,7 +419,7 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
             try
             {
                 // A fresh client is built for each call from the current ConnectionProperties.
-                return CreateDevOpsClient().GetAttachment(_collection, _atachmentId);
+                return CreateDevOpsClient().GetAttachment(_collection, _attachmentId);
             }
             catch (AggregateException ae)
             {
@@ -477,7 +477,7 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
             return this;
         }
 
-        public NewWorkItemCommandProcessor WihtValues(Hashtable values)
+        public NewWorkItemCommandProcessor WithValues(Hashtable values)
         {
             _values = values;
             return this;
@@ -810,7 +810,7 @@ namespace Evmeto.Azure.DevOps.Commands.Commands
             return this;
         }
 
-        public RemoveAttachmentCommandProcessor WihtWorkItemId(int workItemId)
+        public RemoveAttachmentCommandProcessor WithWorkItemId(int workItemId)
         {
             _workItemId = workItemId;
             return this;

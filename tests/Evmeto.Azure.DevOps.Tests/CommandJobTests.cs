@@ -112,7 +112,7 @@ namespace Evmeto.Azure.DevOps.Tests
             Processor<DeleteWorkItemCommandProcessor>()
                 .WithConnectionProperties(_server.Tfs())
                 .WithCollection(Collection)
-                .WihtWorkItemId(ids)
+                .WithWorkItemId(ids)
                 .Process();
 
             Assert.Equal(new[] { kept }, Ids(Get(null, "Select [System.Id] From WorkItems Where [System.Title] Contains 'To '", null)));
@@ -209,7 +209,7 @@ namespace Evmeto.Azure.DevOps.Tests
                 .WithCollection(collection)
                 .WithProject(project)
                 .WithWorkItemType(type)
-                .WihtValues(values)
+                .WithValues(values)
                 .Process();
         }
 
@@ -253,7 +253,7 @@ namespace Evmeto.Azure.DevOps.Tests
             Processor<RemoveAttachmentCommandProcessor>()
                 .WithConnectionProperties(_server.Tfs())
                 .WithCollection(Collection)
-                .WihtWorkItemId(workItemId)
+                .WithWorkItemId(workItemId)
                 .WithAttachmentId(attachmentId)
                 .Process();
         }

@@ -39,7 +39,7 @@ namespace Evmeto.Azure.DevOps.Commands
                                 .WithCollection(Collection)
                                 .WithProject(Project)
                                 .WithWorkItemType(WorkItemType)
-                                .WihtValues(Values)
+                                .WithValues(Values)
                                 .Process();
 
             WriteObject(newWorkItemId);

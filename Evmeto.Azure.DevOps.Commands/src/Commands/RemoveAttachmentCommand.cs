@@ -36,7 +36,7 @@ namespace Evmeto.Azure.DevOps.Commands
             CommandProcessorFactory.CreateCommandProcessor<RemoveAttachmentCommandProcessor>()
                                    .WithConnectionProperties(GetConnectionProperties())
                                    .WithCollection(Collection)
-                                   .WihtWorkItemId(WorkItemId)
+                                   .WithWorkItemId(WorkItemId)
                                    .WithAttachmentId(AttachmentId)
                                    .Process();
         }

@@ -26,7 +26,7 @@ namespace Evmeto.Azure.DevOps.Commands
             CommandProcessorFactory.CreateCommandProcessor<DeleteWorkItemCommandProcessor>()
                                    .WithConnectionProperties(GetConnectionProperties())
                                    .WithCollection(Collection)
-                                   .WihtWorkItemId(WorkItemId)
+                                   .WithWorkItemId(WorkItemId)
                                    .Process();
         }
     }

@@ -20,12 +20,12 @@ namespace Evmeto.Azure.DevOps.Discovery
             var webServiceType = context.Properties.GetValueOrDefault("WebServiceType");
             if (webServiceType == "TFS" || webServiceType == "DevOps Server")
             {
-                var systemName = context.Properties.GetValueOrDefault("Collection");
+                var collection = context.Properties.GetValueOrDefault("Collection");
                 context.AddDiscovery("Collection")
-                    .WithValue(systemName)
+                    .WithValue(collection)
                     .WithValues(GetCollections());
                 // Parameters appear only after an on-premises collection has been picked.
-                if (systemName.IsNullOrEmpty()) return;
+                if (collection.IsNullOrEmpty()) return;
             }
 
             context.AddParameter("Connection").WithDataType(typeof(Hashtable)).IsMandatory(true);

@@ -24,11 +24,11 @@ namespace Evmeto.Azure.DevOps.Discovery
             // nothing else is shown.
             if (webServiceType == "TFS" || webServiceType == "DevOps Server")
             {
-                var systemName = context.Properties.GetValueOrDefault("Collection");
+                var collection = context.Properties.GetValueOrDefault("Collection");
                 context.AddDiscovery("Collection")
-                    .WithValue(systemName)
+                    .WithValue(collection)
                     .WithValues(GetCollections());
-                if (systemName.IsNullOrEmpty()) return;
+                if (collection.IsNullOrEmpty()) return;
             }
 
             context.AddParameter("Connection").WithDataType(typeof(Hashtable)).IsMandatory(true);

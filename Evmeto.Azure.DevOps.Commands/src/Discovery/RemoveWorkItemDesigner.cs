@@ -22,12 +22,12 @@ namespace Evmeto.Azure.DevOps.Discovery
             // appears just for them.
             if (webServiceType == "TFS" || webServiceType == "DevOps Server")
             {
-                var systemName = context.Properties.GetValueOrDefault("Collection");
+                var collection = context.Properties.GetValueOrDefault("Collection");
                 context.AddDiscovery("Collection")
-                    .WithValue(systemName)
+                    .WithValue(collection)
                     .WithValues(GetCollections());
                 // Without a chosen collection the remaining parameters are not offered yet.
-                if (systemName.IsNullOrEmpty()) return;
+                if (collection.IsNullOrEmpty()) return;
             }
 
             context.AddParameter("Connection").WithDataType(typeof(Hashtable)).IsMandatory(true);
