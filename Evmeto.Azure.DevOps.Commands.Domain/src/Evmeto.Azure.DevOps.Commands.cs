@@ -204,13 +204,13 @@ namespace Evmeto.Azure.DevOps.Commands.Domain
                 // between criteria, never before the first one.
                 if (!whereClauseAdded)
                 {
-                    queryStringBuilder.Append($" Where");
+                    queryStringBuilder.Append(" Where");
                     whereClauseAdded = true;
                 }
 
                 if (andAdded)
                 {
-                    queryStringBuilder.Append($" AND");
+                    queryStringBuilder.Append(" AND");
                 }
 
                 // Any ']' is removed from the field name so it cannot close the bracketed
@@ -221,9 +221,7 @@ namespace Evmeto.Azure.DevOps.Commands.Domain
                 andAdded = true;
             }
 
-            var queryString = queryStringBuilder.ToString();
-
-            return queryString;
+            return queryStringBuilder.ToString();
         }
 
         private static string BuildOperator(FilterDescriptor criteria)

@@ -343,9 +343,7 @@ namespace Evmeto.Azure.DevOps.Library
         private VssConnection GetVssConnection(string url)
         {
             // A new connection is created on every call and never cached or disposed here.
-            var vssConnection = new VssConnection(new Uri(url), _credentials);
-
-            return vssConnection;
+            return new VssConnection(new Uri(url), _credentials);
         }
 
         #endregion Private methods

@@ -73,9 +73,8 @@ namespace Evmeto.Azure.DevOps.Discovery
                 // A Search By value outside the three the designer offers stops script generation.
                 default:
                 {
-                    string message = $"Unable to generate PowerShell. Search By '{ searchBy }'" +
-                        $" is not valid.";
-                    throw new DiscoveryException(message);
+                    throw new DiscoveryException($"Unable to generate PowerShell. Search By '{ searchBy }'" +
+                        " is not valid.");
                 }
             }
             // mandatory mapping from Connection property to a corresponding Connection parameter
