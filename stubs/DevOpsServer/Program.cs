@@ -204,13 +204,13 @@ namespace DevOpsServer
             var segments = path.Substring(0, at).Split('/', StringSplitOptions.RemoveEmptyEntries);
             var rest = path.Substring(at + 7).Split('/', StringSplitOptions.RemoveEmptyEntries);
             var n = rest.Length;
-            var r0 = n > 0 ? rest[0].ToLowerInvariant() : "";
-            var r1 = n > 1 ? rest[1].ToLowerInvariant() : "";
+            var area = n > 0 ? rest[0].ToLowerInvariant() : "";
+            var resource = n > 1 ? rest[1].ToLowerInvariant() : "";
             var get = request.Method == "GET";
             var post = request.Method == "POST";
             var host = request.Scheme + "://" + request.Host;
 
-            if (r0 == "projectcollections" && get)
+            if (area == "projectcollections" && get)
             {
                 if (n == 1)
                 {
@@ -223,7 +223,7 @@ namespace DevOpsServer
             }
 
             // Project routes name the project last and the collection before it.
-            var projectScoped = (r1 == "workitemtypes") || (r1 == "workitems" && n == 3 && rest[2].StartsWith("$"));
+            var projectScoped = (resource == "workitemtypes") || (resource == "workitems" && n == 3 && rest[2].StartsWith("$"));
             var index = segments.Length - (projectScoped ? 2 : 1);
             var name = index >= 0 ? segments[index] : "";
             var collection = _data.Collections.FirstOrDefault(c => c.Name.Equals(name, Ci))
@@ -231,12 +231,12 @@ namespace DevOpsServer
             var baseUrl = Prefix(host, segments, index + 1);
             var project = projectScoped ? FindProject(collection, segments[index + 1]) : null;
 
-            if (r0 == "projects" && get && n <= 2)
+            if (area == "projects" && get && n <= 2)
             {
                 return n == 1 ? List(collection.Projects.Select(ProjectJson)) : ProjectJson(FindProject(collection, rest[1]));
             }
 
-            if (r0 == "wit" && r1 == "workitemtypes" && get)
+            if (area == "wit" && resource == "workitemtypes" && get)
             {
                 if (n == 2)
                 {
@@ -256,22 +256,22 @@ namespace DevOpsServer
                 }
             }
 
-            if (r0 == "wit" && r1 == "fields" && get && n <= 3)
+            if (area == "wit" && resource == "fields" && get && n <= 3)
             {
                 return n == 2 ? List(_data.Fields.Select(FieldJson)) : FieldJson(RequireField(rest[2], 404));
             }
 
-            if (r0 == "wit" && r1 == "wiql" && post && n == 2)
+            if (area == "wit" && resource == "wiql" && post && n == 2)
             {
                 return Query(collection, (string)JsonNode.Parse(body)?["query"] ?? "");
             }
 
-            if (r0 == "wit" && r1 == "workitems" && projectScoped && post)
+            if (area == "wit" && resource == "workitems" && projectScoped && post)
             {
                 return ItemJson(Create(collection, project, rest[2].Substring(1), JsonNode.Parse(body), user), null, true);
             }
 
-            if (r0 == "wit" && r1 == "workitems" && n == 3)
+            if (area == "wit" && resource == "workitems" && n == 3)
             {
                 var id = int.TryParse(rest[2], out var number) ? number : throw new ApiException(400, $"The work item id '{rest[2]}' is not a number.");
                 var item = FindItem(collection, id);
@@ -287,7 +287,7 @@ namespace DevOpsServer
                 }
             }
 
-            if (r0 == "wit" && r1 == "workitemsbatch" && post && n == 2)
+            if (area == "wit" && resource == "workitemsbatch" && post && n == 2)
             {
                 var batch = JsonNode.Parse(body);
                 var only = (batch?["fields"] as JsonArray)?.Select(f => RequireField((string)f, 400).ReferenceName).ToList();
@@ -295,7 +295,7 @@ namespace DevOpsServer
                 return List(ids.Select(i => ItemJson(FindItem(collection, (int)i), only, false)).ToList());
             }
 
-            if (r0 == "wit" && r1 == "attachments" && post && n == 2)
+            if (area == "wit" && resource == "attachments" && post && n == 2)
             {
                 var fileName = (string)request.Query["fileName"];
                 if (string.IsNullOrEmpty(fileName))
@@ -308,7 +308,7 @@ namespace DevOpsServer
                 return new { id, url = baseUrl + "/_apis/wit/attachments/" + id };
             }
 
-            if (r0 == "wit" && r1 == "attachments" && get && n == 3)
+            if (area == "wit" && resource == "attachments" && get && n == 3)
             {
                 return Guid.TryParse(rest[2], out var id) && collection.Attachments.TryGetValue(id, out var file) ? file.Bytes
                     : throw new ApiException(404, $"TF401001: The attachment '{rest[2]}' does not exist.");

@@ -69,13 +69,13 @@ namespace Evmeto.Azure.DevOps.Tests
             var withNulls = new Hashtable { ["System.Title"] = null, ["Work"] = DBNull.Value };
             var builder = new WorkItemPatchDocumentBuilder();
 
-            var created1 = builder.CreateForNewWorkItem(Fields, values).ToDictionary(o => o.Path);
+            var newItemOperations = builder.CreateForNewWorkItem(Fields, values).ToDictionary(o => o.Path);
             var updated = builder.CreateForUpdateWorkItem(Fields, withNulls);
 
             Assert.Equal(new object[] { "42", true, created, 5, 2.5, externalId, 3 },
-                new[] { "System.Title", "Custom.Blocked", "System.CreatedDate", "System.Id", "Work", "Custom.ExternalId", "Rank" }.Select(f => created1["/fields/" + f].Value));
-            Assert.Equal(7, created1.Count);
-            Assert.All(created1.Values, o => Assert.Equal(Operation.Add, o.Operation));
+                new[] { "System.Title", "Custom.Blocked", "System.CreatedDate", "System.Id", "Work", "Custom.ExternalId", "Rank" }.Select(f => newItemOperations["/fields/" + f].Value));
+            Assert.Equal(7, newItemOperations.Count);
+            Assert.All(newItemOperations.Values, o => Assert.Equal(Operation.Add, o.Operation));
             Assert.Empty(builder.CreateForNewWorkItem(Fields, withNulls));
             Assert.Equal(new[] { ("/fields/System.Title", Operation.Remove, (object)null), ("/fields/Work", Operation.Remove, null) },
                 updated.Select(o => (o.Path, o.Operation, o.Value)).OrderBy(o => o.Path));
